@@ -33,9 +33,14 @@ namespace PreCommit
 
             return 0;
          }
-         catch {}
+         catch(Exception e)
+         {
+            // A check that cannot run, such as on a staged .fx file that is not a zip archive,
+            // refuses the commit rather than letting it through unchecked.
+            Console.WriteLine("***ABORT***: "+e.Message);
+         }
 
-         return 0;
+         return 1;
       }
 
       static bool PushingToMain()
@@ -53,7 +58,8 @@ namespace PreCommit
          else
             return false;
       }
-      static string CurrentBranch => Exec("git", "branch --show-current").Output[0];
+      // On a detached HEAD git prints no branch name.
+      static string CurrentBranch => Exec("git", "branch --show-current").Output.FirstOrDefault() ?? "";
 
       static bool AnyConflictMarkers()
       {
@@ -75,7 +81,7 @@ namespace PreCommit
 
       static bool AnyFXWithThumbnails()
       {
-         (int, string[]) results = Exec("git", "diff-index --cached HEAD --name-only");
+         (int, string[]) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
          List<string> badfiles = results.Item2.Where(a => a.EndsWith(".fx") && HasThumbnail(a)).ToList();
 
          if(badfiles.Count > 0)
@@ -93,7 +99,7 @@ namespace PreCommit
 
       static bool AnyFXWithDiags()
       {
-         (int, string[]) results = Exec("git", "diff-index --cached HEAD --name-only");
+         (int, string[]) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
          List<string> badfiles = results.Item2.Where(a => a.EndsWith(".fx") && HasDiags(a)).ToList();
 
          if(badfiles.Count > 0)
@@ -111,7 +117,7 @@ namespace PreCommit
 
       static bool AnySummaryToCollapse()
       {
-         (int, string[]) results = Exec("git", "diff-index --cached HEAD --name-only");
+         (int, string[]) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
          List<string> badfiles = results.Item2.Where(a => a.EndsWith(".cs") && HasSummaryToCollapse(a)).ToList();
 
          if(badfiles.Count > 0)
@@ -145,14 +151,16 @@ namespace PreCommit
             throw new IOException("Unable to execute '"+exe+"'");
             
          // Both streams are read asynchronously into one list, so stdout and stderr lines can
-         // interleave. Draining both keeps a full pipe from blocking the child process.
+         // interleave; the handlers run on separate threads, so adding to the list is locked.
+         // Draining both keeps a full pipe from blocking the child process.
          proc.OutputDataReceived += (s,e) => AddOutput(e.Data);
          proc.ErrorDataReceived  += (s,e) => AddOutput(e.Data);
 
          void AddOutput(string? s)
          {
             if(s != null)
-               output.Add(s);
+               lock(output)
+                  output.Add(s);
          }
 
          proc.BeginOutputReadLine();

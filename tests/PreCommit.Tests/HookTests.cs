@@ -94,6 +94,13 @@ namespace PreCommit.Tests
          string output = Refused();
          Assert.Contains("multi-line <summary> nodes", output);
          Assert.Contains("   A.cs", output);
+
+         // A name with non-ASCII letters is checked too, and so is a detached HEAD, which has no
+         // branch name.
+         File.Delete(Path.Combine(repo, "A.cs"));
+         Write("Ä.cs", ThreeLineSummary);
+         Git("switch --detach");
+         Assert.Contains("   Ä.cs", Refused());
       }
 
       [Fact]
@@ -104,6 +111,10 @@ namespace PreCommit.Tests
          string output = Refused();
          Assert.Contains("embedded thumbnails", output);
          Assert.Contains("   a.fx", output);
+
+         // An .fx file that is not a zip archive cannot be checked, so it is refused too.
+         Write("a.fx", "not a zip");
+         Assert.Contains("***ABORT***", Refused());
       }
 
       [Fact]
