@@ -63,15 +63,15 @@ namespace PreCommit
 
       static bool AnyConflictMarkers()
       {
-         (int, string[]) results = Exec("git", "diff-index --check --cached HEAD");
+         (int ExitCode, string[] Output) results = Exec("git", "diff-index --check --cached HEAD");
          // git exits non-zero when staged changes have conflict markers or whitespace errors. Each
          // offending line is echoed.
-         if(results.Item1 != 0)
+         if(results.ExitCode != 0)
          {
             Console.WriteLine("***ABORT***: There are conflict markers in the code.");
             Console.WriteLine("Resolve these conflicts before committing:");
             Console.WriteLine();
-            foreach(string line in results.Item2)
+            foreach(string line in results.Output)
                Console.WriteLine(line);
             return true;
          }
@@ -81,8 +81,8 @@ namespace PreCommit
 
       static bool AnyFXWithThumbnails()
       {
-         (int, string[]) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
-         List<string> badfiles = results.Item2.Where(a => a.EndsWith(".fx") && HasThumbnail(a)).ToList();
+         (int ExitCode, string[] Output) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
+         List<string> badfiles = results.Output.Where(a => a.EndsWith(".fx") && HasThumbnail(a)).ToList();
 
          if(badfiles.Count > 0)
          {
@@ -99,8 +99,8 @@ namespace PreCommit
 
       static bool AnyFXWithDiags()
       {
-         (int, string[]) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
-         List<string> badfiles = results.Item2.Where(a => a.EndsWith(".fx") && HasDiags(a)).ToList();
+         (int ExitCode, string[] Output) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
+         List<string> badfiles = results.Output.Where(a => a.EndsWith(".fx") && HasDiags(a)).ToList();
 
          if(badfiles.Count > 0)
          {
@@ -117,8 +117,8 @@ namespace PreCommit
 
       static bool AnySummaryToCollapse()
       {
-         (int, string[]) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
-         List<string> badfiles = results.Item2.Where(a => a.EndsWith(".cs") && HasSummaryToCollapse(a)).ToList();
+         (int ExitCode, string[] Output) results = Exec("git", "-c core.quotePath=false diff-index --cached HEAD --name-only");
+         List<string> badfiles = results.Output.Where(a => a.EndsWith(".cs") && HasSummaryToCollapse(a)).ToList();
 
          if(badfiles.Count > 0)
          {
