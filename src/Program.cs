@@ -16,7 +16,7 @@ namespace PreCommit
          {
             // Checks run in order and stop at the first failure, so one run reports only one kind
             // of problem. Any non-zero exit makes git abort the commit.
-            if(PushingToMain())
+            if(CommittingToMain())
                return 1;
 
             if(AnyConflictMarkers())
@@ -43,7 +43,7 @@ namespace PreCommit
          return 1;
       }
 
-      static bool PushingToMain()
+      static bool CommittingToMain()
       {
          // Setting COMMIT_TO_MAIN to 1 allows a commit on main.
          if(Environment.GetEnvironmentVariable("COMMIT_TO_MAIN") != "1" && CurrentBranch == "main")
